@@ -177,16 +177,16 @@ namespace CrimsonAlliance.Services {
         }
         public void NotifyAllianceKicked(Unity.Entities.Entity leavingClan, Unity.Entities.Entity ownerEntity) {
             // Members are collected from the owner's alliance, so every online member of the
-            // alliance gets the kicked message.
+            // alliance is told which clan was kicked.
             List<Unity.Entities.Entity> members = GetAllAllianceMembers(ownerEntity);
             ClanTeam kicked = leavingClan.Read<ClanTeam>();
             foreach (var member in members) {
                 if (member.Has<User>()) {
-                    member.Read<User>().SystemSendUser($"Your clan has been kicked from the alliance.");
+                    member.Read<User>().SystemSendUser($"Clan {kicked.Name.Value} has been kicked from the alliance.");
                 }
             }
-            // The kicked clan's members are messaged again here. If the clan is still in the set,
-            // they receive it twice.
+            // The kicked clan's members are told here. If the clan is still in the set, they also
+            // get the message above.
             foreach (var member in PlayerService.GetUsersOnline().Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>()).ToList().Where(x => x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid == kicked.ClanGuid)) {
                 member.Read<User>().SystemSendUser($"Your clan has been kicked from the alliance.");
             }

@@ -16,7 +16,7 @@ using VAMP.Utilities;
 namespace CrimsonLog.Hooks;
 
 /// <summary>
-/// Ordered before VampireCommandFramework's patch so ".a" messages are handled here first.
+/// Ordered before VampireCommandFramework's patch so ".a " messages are handled here first.
 /// </summary>
 [HarmonyPatch(typeof(ChatMessageSystem), nameof(ChatMessageSystem.OnUpdate))]
 [HarmonyBefore("gg.deca.VampireCommandFramework")]
@@ -32,7 +32,7 @@ public static class ChatMessageSystem_Patch
             var fromUser = __instance.EntityManager.GetComponentData<User>(fromCharacter.User);
             ChatMessageEvent chatMessageEvent = __instance.EntityManager.GetComponentData<ChatMessageEvent>(entity);
 
-            if (chatMessageEvent.MessageText.Value.StartsWith(".a"))
+            if (chatMessageEvent.MessageText.Value.StartsWith(".a "))
             {
                 if (chatMessageEvent.MessageType == ChatMessageType.Local)
                 {
