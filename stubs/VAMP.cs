@@ -119,8 +119,9 @@ namespace VAMP.Utilities
 
         public static bool TryGetComponent<T>(this Entity entity, out T component)
         {
-            component = entity.Has<T>() ? entity.Read<T>() : default;
-            return entity.Has<T>();
+            bool has = entity.Has<T>();
+            component = has ? entity.Read<T>() : default;
+            return has;
         }
 
         public static void DestroyWithReason(Entity entity) => Core.EntityManager.DestroyEntity(entity);

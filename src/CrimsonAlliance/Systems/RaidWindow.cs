@@ -23,9 +23,9 @@ namespace CrimsonAlliance.Systems
             StartEndTimeData hours = now.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday
                 ? settings.PlayerInteractionSettings.VSCastleWeekendTime
                 : settings.PlayerInteractionSettings.VSCastleWeekdayTime;
-            int start = hours.StartHour * 60 + hours.StartMinute - preBufferMins;
-            int length = Modulo(hours.EndHour * 60 + hours.EndMinute - hours.StartHour * 60 - hours.StartMinute) + preBufferMins + postBufferMins;
-            return Modulo(now.Hour * 60 + now.Minute - start) < length;
+            int start = hours.StartHour * 60 + hours.StartMinute;
+            int length = Modulo(hours.EndHour * 60 + hours.EndMinute - start) + preBufferMins + postBufferMins;
+            return Modulo(now.Hour * 60 + now.Minute - start + preBufferMins) < length;
         }
 
         private static int Modulo(int minutes) => (minutes % MinutesPerDay + MinutesPerDay) % MinutesPerDay;
