@@ -14,11 +14,13 @@ using Guid = Il2CppSystem.Guid;
 public static class AllianceManagement
 {
     /// <summary>
-    /// Saves after every call, even when the set was already full and nothing was added.
+    /// Does nothing when no clan has that name; otherwise saves, even when the set was already
+    /// full and nothing was added.
     /// </summary>
     public static void HandleClanAlliance(User ownerClan, string targetClan)
     {
         Entity allyClan = ClanService.GetAllWithName(targetClan).FirstOrDefault();
+        if (allyClan.Equals(Entity.Null)) return;
         Guid ownerClanGuid = ownerClan.ClanEntity._Entity.Read<ClanTeam>().ClanGuid;
 
         InitializeAllianceIfNeeded(ownerClanGuid);

@@ -52,6 +52,7 @@ public class CommandTests : ServerTest
         Do("clan Red Alice Ann", "clan Blue Bob", "clan Green Gus");
         API.AddAlliance(Guid("Red"), Guid("Blue"));
 
+        Database.ClanAlliances[Guid("Red")].Add(System.Guid.NewGuid().ToString());
         Assert.Equal("[to Bob] <color=green>Red</color>, <color=green>Blue</color>\n", Do("say Bob .alliance list"));
         string printed = Do("say Gus .alliance list clan Blue");
         Assert.Contains("<color=#309CB7>Alice</color><color=#b7309c> [A]</color>, <color=#309CB7>Ann</color>\n", printed);

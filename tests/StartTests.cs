@@ -107,6 +107,7 @@ public class StartTests : ServerTest
         string red = Guid("Red"), blue = Guid("Blue");
         User bob = ClanService.GetClanLeader(Clan("Blue"));
         Assert.True(API.ValidateAllianceEligibility(Clan("Blue"), bob));
+        Assert.False(API.ValidateAllianceEligibility(Clan("Blue"), ClanService.GetClanLeader(Clan("Red"))));
 
         API.AddAlliance(red, blue);
         Assert.True(API.AreAllied(new(red), new(blue)));
@@ -114,6 +115,8 @@ public class StartTests : ServerTest
         Assert.True(API.HasMaxAllies(red));
         Assert.Equal(new[] { red, blue }.Order(), API.GetClanAlliance(red).Order());
         Assert.Equal(["Alice", "Bob"], API.GetAlliedPlayers(Clan("Blue")).Select(u => u.Read<User>().CharacterName.Value).Order());
+        Assert.Equal(["Blue", "Red"], API.GetAllianceClanNames(Clan("Red")).Order());
+        API.GetClanAlliance(red).Add(System.Guid.NewGuid().ToString());
         Assert.Equal(["Blue", "Red"], API.GetAllianceClanNames(Clan("Red")).Order());
         Assert.False(API.ValidateAllianceEligibility(Clan("Blue"), bob));
 
@@ -129,13 +132,15 @@ public class StartTests : ServerTest
         List<object> answers = [];
 
         Assert.True(ModTalk.SendMessage("CrimsonAlliance.InAlliance", [Guid("Red")], answers.Add));
+        ModTalk.SendMessage("CrimsonAlliance.InAlliance", [Guid("Blue")], answers.Add);
         ModTalk.SendMessage("CrimsonAlliance.InAlliance", [Guid("Green")], answers.Add);
         ModTalk.SendMessage("CrimsonAlliance.InAlliance", ["Red"], answers.Add);
         ModTalk.SendMessage("CrimsonAlliance.GetClans", [Guid("Red")], answers.Add);
+        ModTalk.SendMessage("CrimsonAlliance.GetClans", [Guid("Blue")], answers.Add);
         ModTalk.SendMessage("CrimsonAlliance.GetClans", ["Red"], answers.Add);
         Assert.False(ModTalk.SendMessage("Other.Message", [Guid("Red")], answers.Add));
 
-        object[] expected = [true, false, false, new[] { "Red", "Blue" }, Array.Empty<string>()];
+        object[] expected = [true, true, false, false, new[] { "Red", "Blue" }, new[] { "Red", "Blue" }, Array.Empty<string>()];
         Assert.Equal(expected, answers);
     }
 
@@ -178,6 +183,10 @@ public class StartTests : ServerTest
         Database.ClanAlliances.Remove(green);
         Assert.Contains("[to Alice] Your alliance has been disbanded.", Printed(() =>
             Plugin.AllianceService.RemoveClanFromAlliance(blue, Database.ClanAlliances[red])));
+        Assert.Empty(Database.ClanAlliances);
+
+        // An alliance with a clan that no longer exists is not started.
+        AllianceManagement.HandleClanAlliance(ClanService.GetClanLeader(Clan("Red")), "Gone");
         Assert.Empty(Database.ClanAlliances);
     }
 }

@@ -67,9 +67,9 @@ namespace CrimsonAlliance.Services {
             return users;
         }
         public bool IsClanEligibleForAlliance(User leaderUser, string clanName) {
-            // If no clan with that name is led by leaderUser, FirstOrDefault yields the default
-            // entity and the Read below runs on it.
+            // If no clan with that name is led by leaderUser, the clan is not eligible.
             Unity.Entities.Entity clanEntity = ClanService.GetAllWithName(clanName).FirstOrDefault(x => ClanService.GetClanLeader(x) == leaderUser);
+            if (clanEntity.Equals(Unity.Entities.Entity.Null)) { return false; }
             Il2CppSystem.Guid guid = clanEntity.Read<ClanTeam>().ClanGuid;
             // A clan is ineligible if it owns an alliance or appears in any member set.
             if (Database.ClanAlliances.ContainsKey(guid.ToString()) || Database.ClanAlliances.Values.Any(alliance => alliance.Contains(guid.ToString()))) { return false; }
@@ -83,8 +83,8 @@ namespace CrimsonAlliance.Services {
             if (alliance.Value != null) {
                 foreach (var guid in alliance.Value) {
                     Unity.Entities.Entity e = ClanService.GetByGUID(new(guid));
-                    // Unlike GetAllAllianceMembers, there is no null-entity check here before
-                    // reading the name.
+                    // As in GetAllAllianceMembers, clans whose guid no longer resolves are skipped.
+                    if (e.Equals(Unity.Entities.Entity.Null)) { continue; }
                     clanNames.Add(e.Read<ClanTeam>().Name.Value);
                 }
             }

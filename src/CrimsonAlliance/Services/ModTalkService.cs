@@ -46,7 +46,7 @@ namespace CrimsonAlliance.Services {
                     return true;
                 }
 
-                var alliance = API.GetClanAlliance(clanGuid);
+                var alliance = Database.ClanAlliances.GetValueOrDefault(clanGuid) ?? Database.ClanAlliances.Values.FirstOrDefault(a => a.Contains(clanGuid));
                 // A set of one is just the owner left alone, so it does not count as an alliance.
                 bool inAlliance = alliance != null && alliance.Count > 1;
                 
@@ -76,7 +76,7 @@ namespace CrimsonAlliance.Services {
                     return true;
                 }
 
-                var alliance = API.GetClanAlliance(clanGuid);
+                var alliance = Database.ClanAlliances.GetValueOrDefault(clanGuid) ?? Database.ClanAlliances.Values.FirstOrDefault(a => a.Contains(clanGuid));
                 if (alliance == null || alliance.Count == 0) {
                     callback?.Invoke(new string[0]);
                     return true;
@@ -95,8 +95,8 @@ namespace CrimsonAlliance.Services {
                         var clanTeam = clanEntity.Read<ClanTeam>();
                         string clanName = clanTeam.Name.Value;
                         
-                        // The requesting clan or the owner goes first
-                        if (guid == clanGuid || Database.ClanAlliances.ContainsKey(guid)) {
+                        // The requesting clan or the owner, whichever comes first, goes first
+                        if (firstClanName == null && (guid == clanGuid || Database.ClanAlliances.ContainsKey(guid))) {
                             firstClanName = clanName;
                         } else {
                             otherClanNames.Add(clanName);

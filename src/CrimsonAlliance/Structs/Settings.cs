@@ -63,7 +63,7 @@ namespace CrimsonAlliance.Structs
                 // The second argument saves the file when it is opened, which writes it back each
                 // time an entry is read.
                 ConfigFile configFile = new(configPath, true);
-                if (configFile.TryGetEntry(section, key, out ConfigEntry<T> configVal)) configEntry.Value = configVal.Value;
+                configEntry.Value = configFile.Bind(section, key, defaultValue, description).Value;
             }
             return configEntry;
         }

@@ -102,8 +102,8 @@ public static class AllianceMembership
 
     private static string FormatClanList(HashSet<string> clans)
     {
-        // A null or empty set prints the fallback text.
-        return clans != null && clans.Count > 0 ? string.Join(", ", clans.Select(clan => $"<color=green>{ClanService.GetByGUID(new Guid(clan)).Read<ClanTeam>().Name.Value}</color>")) : "No clans in alliance.";
+        // A null or empty set prints the fallback text; clans that no longer exist are skipped.
+        return clans != null && clans.Count > 0 ? string.Join(", ", clans.Select(clan => ClanService.GetByGUID(new Guid(clan))).Where(clan => !clan.Equals(Entity.Null)).Select(clan => $"<color=green>{clan.Read<ClanTeam>().Name.Value}</color>")) : "No clans in alliance.";
     }
 
     public static void ListAllianceClansByName(ChatCommandContext ctx, string name, Dictionary<string, HashSet<string>> playerAlliances)
