@@ -7,6 +7,7 @@ using VAMP.Services;
 using VAMP.Utilities;
 using System.Collections.Generic;
 using CrimsonAlliance.Structs;
+using CrimsonAlliance.Systems;
 
 namespace CrimsonAlliance.Services {
     internal class ModTalkService {
@@ -46,7 +47,7 @@ namespace CrimsonAlliance.Services {
                     return true;
                 }
 
-                var alliance = Database.ClanAlliances.GetValueOrDefault(clanGuid) ?? Database.ClanAlliances.Values.FirstOrDefault(a => a.Contains(clanGuid));
+                var alliance = AllianceMembership.GetClanAlliance(Database.ClanAlliances, new Il2CppSystem.Guid(clanGuid));
                 // A set of one is just the owner left alone, so it does not count as an alliance.
                 bool inAlliance = alliance != null && alliance.Count > 1;
                 
@@ -76,7 +77,7 @@ namespace CrimsonAlliance.Services {
                     return true;
                 }
 
-                var alliance = Database.ClanAlliances.GetValueOrDefault(clanGuid) ?? Database.ClanAlliances.Values.FirstOrDefault(a => a.Contains(clanGuid));
+                var alliance = AllianceMembership.GetClanAlliance(Database.ClanAlliances, new Il2CppSystem.Guid(clanGuid));
                 if (alliance == null || alliance.Count == 0) {
                     callback?.Invoke(new string[0]);
                     return true;

@@ -91,7 +91,7 @@ public static class AllianceMembership
     /// Checks the clan's own key first, then the first set containing it. The result is null if
     /// neither exists.
     /// </summary>
-    private static HashSet<string> GetClanAlliance(Dictionary<string, HashSet<string>> alliances, Guid clanId)
+    internal static HashSet<string> GetClanAlliance(Dictionary<string, HashSet<string>> alliances, Guid clanId)
     {
         if (!alliances.ContainsKey(clanId.ToString()))
         {
