@@ -17,11 +17,11 @@ public static class AllianceManagement
     /// Does nothing when no clan has that name; otherwise saves, even when the set was already
     /// full and nothing was added.
     /// </summary>
-    public static void HandleClanAlliance(User ownerClan, string targetClan)
+    public static void HandleClanAlliance(User owner, string targetClanName)
     {
-        Entity allyClan = ClanService.GetAllWithName(targetClan).FirstOrDefault();
+        Entity allyClan = ClanService.GetAllWithName(targetClanName).FirstOrDefault();
         if (allyClan.Equals(Entity.Null)) return;
-        Guid ownerClanGuid = ownerClan.ClanEntity._Entity.Read<ClanTeam>().ClanGuid;
+        Guid ownerClanGuid = owner.ClanEntity._Entity.Read<ClanTeam>().ClanGuid;
 
         InitializeAllianceIfNeeded(ownerClanGuid);
         HandleAllianceAddition(allyClan, ownerClanGuid);
@@ -53,11 +53,11 @@ public static class AllianceManagement
     /// <summary>
     /// Owners without a stored set are reported as not full.
     /// </summary>
-    public static bool IsAllianceFull(User ownerClan)
+    public static bool IsAllianceFull(User owner)
     {
-        Guid owner = ownerClan.ClanEntity._Entity.Read<ClanTeam>().ClanGuid;
+        Guid ownerClanGuid = owner.ClanEntity._Entity.Read<ClanTeam>().ClanGuid;
 
-        return Database.ClanAlliances.ContainsKey(owner.ToString())
-            && !(Database.ClanAlliances[owner.ToString()].Count < Settings.MaxAllianceSize.Value);
+        return Database.ClanAlliances.ContainsKey(ownerClanGuid.ToString())
+            && !(Database.ClanAlliances[ownerClanGuid.ToString()].Count < Settings.MaxAllianceSize.Value);
     }
 }

@@ -119,17 +119,17 @@ namespace CrimsonAlliance.Services {
                 }
             }
         }
-        public void NotifyPlayerLeftClan(User user, ClanTeam clanId) {
-            Plugin.LogInstance.LogInfo($"NotifyPlayerLeftClan: {user.CharacterName} left {clanId.Name.Value}");
+        public void NotifyPlayerLeftClan(User user, ClanTeam clanTeam) {
+            Plugin.LogInstance.LogInfo($"NotifyPlayerLeftClan: {user.CharacterName} left {clanTeam.Name.Value}");
             // This overload matches by ClanGuid rather than by entity, so it still works when only
             // the ClanTeam value is available.
             List<Unity.Entities.Entity> clanMembers = [.. PlayerService.GetCachedUsersOnline()
             .Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>())
-            .Where(x => x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid == clanId.ClanGuid)
+            .Where(x => x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid == clanTeam.ClanGuid)
             .Where(x => x.Read<User>().PlatformId != user.PlatformId)];
             Plugin.LogInstance.LogInfo($"NotifyPlayerLeftClan: Members Count: {clanMembers.Count}");
             // check if clan id is part of alliance
-            if (!Database.ClanAlliances.Any(a => a.Value.Contains(clanId.ClanGuid.ToString()))) { return; }
+            if (!Database.ClanAlliances.Any(a => a.Value.Contains(clanTeam.ClanGuid.ToString()))) { return; }
 
             if (clanMembers.Count > 0) {
                 Plugin.LogInstance.LogInfo($"NotifyPlayerLeftClan: Members left in clan. Not removing from alliance.");
@@ -141,9 +141,9 @@ namespace CrimsonAlliance.Services {
             }
             else {
                 Plugin.LogInstance.LogInfo($"NotifyPlayerLeftClan: No members left in clan. Removing from alliance.");
-                KeyValuePair<string, HashSet<string>> alliance = Database.ClanAlliances.FirstOrDefault(a => a.Value.Contains(clanId.ClanGuid.ToString()));
+                KeyValuePair<string, HashSet<string>> alliance = Database.ClanAlliances.FirstOrDefault(a => a.Value.Contains(clanTeam.ClanGuid.ToString()));
                 if (alliance.Value != null) {
-                    RemoveClanFromAlliance(clanId.ClanGuid.ToString(), alliance.Value);
+                    RemoveClanFromAlliance(clanTeam.ClanGuid.ToString(), alliance.Value);
                 }
             }
         }

@@ -29,11 +29,11 @@ public static class AllianceInvites
         }
     }
 
-    public static bool IsEligibleToSendInvite(User ownerId)
+    public static bool IsEligibleToSendInvite(User owner)
     {
         InitNeeded();
         // An inviter may hold only one open invite at a time.
-        return !Open.Exists(x => x.Inviter == ownerId);
+        return !Open.Exists(x => x.Inviter == owner);
     }
 
     public static bool IsEligibleToReceiveInvite(string clanName)
@@ -43,7 +43,7 @@ public static class AllianceInvites
         return !Open.Exists(x => x.InvitedClanName == clanName);
     }
 
-    public static InviteRequest CreateInvite(User owner, Entity ownerClanEntity, string targetClanName, Entity targetClanEntity, User targetOwnerEntity)
+    public static InviteRequest CreateInvite(User owner, Entity ownerClanEntity, string targetClanName, Entity targetClanEntity, User targetLeader)
     {
         InitNeeded();
 
@@ -54,7 +54,7 @@ public static class AllianceInvites
             InviterClanName = ownerClanEntity.Read<ClanTeam>().Name.Value.ToString(),
 
             InvitedClanName = targetClanName,
-            InvitedClanLeader = targetOwnerEntity,
+            InvitedClanLeader = targetLeader,
             InvitedClanEntity = targetClanEntity
         };
 
@@ -81,8 +81,8 @@ public static class AllianceMembership
 {
     public static void ListPersonalAllianceClans(ChatCommandContext ctx, Dictionary<string, HashSet<string>> playerAlliances)
     {
-        Guid ownerClan = ctx.Event.User.ClanEntity._Entity.Read<ClanTeam>().ClanGuid;
-        string message = FormatClanList(GetClanAlliance(playerAlliances, ownerClan));
+        Guid clanGuid = ctx.Event.User.ClanEntity._Entity.Read<ClanTeam>().ClanGuid;
+        string message = FormatClanList(GetClanAlliance(playerAlliances, clanGuid));
 
         ctx.Reply(message);
     }
@@ -114,10 +114,10 @@ public static class AllianceMembership
         if (!clanEntity.Equals(Entity.Null))
         {
             string ownerClanName = clanEntity.Read<ClanTeam>().Name.Value;
-            Guid ownerClanGuid = clanEntity.Read<ClanTeam>().ClanGuid;
+            Guid clanGuid = clanEntity.Read<ClanTeam>().ClanGuid;
 
             // Only the first set containing the clan is shown, whether or not the clan owns it.
-            var alliance = playerAlliances.FirstOrDefault(a => a.Value.Contains(ownerClanGuid.ToString()));
+            var alliance = playerAlliances.FirstOrDefault(a => a.Value.Contains(clanGuid.ToString()));
 
             if (alliance.Value != null)
             {
@@ -166,8 +166,8 @@ public static class AllianceMembership
     private static string FormatClanMemberList(Entity entity, string clan, string allianceKey, User leaderUser)
     {
         var clanTeam = entity.Read<ClanTeam>();
-        string ownerClanName = clanTeam.Name.Value;
-        string message = $"--- <color=#9cb730>{ownerClanName}</color> ---\n";
+        string clanName = clanTeam.Name.Value;
+        string message = $"--- <color=#9cb730>{clanName}</color> ---\n";
 
         var onlineMembers = PlayerService.GetCachedUsersOnline()
             .Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>())
