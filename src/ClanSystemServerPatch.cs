@@ -45,8 +45,6 @@ class ClanSystemServerPatch
         switch (type)
         {
             case "Response":
-                var response = entity.Read<ClanEvents_Client.ClanInviteResponse>();
-                bool isAccept = response.Response.Equals(InviteRequestResponse.Accept);
                 break;
 
             case "Kick":

@@ -63,7 +63,7 @@ public static class API
     public static HashSet<string> GetClanAlliance(string clanGuid) 
         => Database.ClanAlliances.TryGetValue(clanGuid, out var alliance) ? alliance : new();
     public static bool ValidateAllianceEligibility(Entity clanEntity, User leaderUser) 
-        => Plugin.AllianceService.IsClanEligibleForAlliance(leaderUser, clanEntity.Read<ClanTeam>().Name.Value.ToString());
+        => Plugin.AllianceService.IsClanEligibleForAlliance(leaderUser, clanEntity.Read<ClanTeam>().Name.Value);
     /// <summary>
     /// A clan with no stored set is never full.
     /// </summary>

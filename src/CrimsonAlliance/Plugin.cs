@@ -56,13 +56,9 @@ namespace CrimsonAlliance
             Instance = this;
             Settings = new Settings();
 
-            Dictionary<string, PluginInfo> plugins = IL2CPPChainloader.Instance.Plugins;
-
-            foreach (KeyValuePair<string, PluginInfo> plugin in plugins)
+            foreach (KeyValuePair<string, PluginInfo> plugin in IL2CPPChainloader.Instance.Plugins)
             {
-                var info = plugin.Value;
-
-                if (info.Metadata.GUID.Equals("CrimsonLog"))
+                if (plugin.Value.Metadata.GUID.Equals("CrimsonLog"))
                 {
                     UsingCL = true;
                 }

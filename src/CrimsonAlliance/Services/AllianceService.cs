@@ -160,7 +160,7 @@ namespace CrimsonAlliance.Services {
                 }
             }
             // Notify the clan that left
-            foreach (var member in users.Where(x => x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid == left.ClanGuid).ToList()) {
+            foreach (var member in users.Where(x => x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid == left.ClanGuid)) {
                 member.Read<User>().SystemSendUser($"Your clan has left the alliance.");
             }
         }
@@ -187,7 +187,7 @@ namespace CrimsonAlliance.Services {
             }
             // The kicked clan's members are told here. If the clan is still in the set, they also
             // get the message above.
-            foreach (var member in PlayerService.GetUsersOnline().Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>()).ToList().Where(x => x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid == kicked.ClanGuid)) {
+            foreach (var member in PlayerService.GetUsersOnline().Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>()).Where(x => x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid == kicked.ClanGuid)) {
                 member.Read<User>().SystemSendUser($"Your clan has been kicked from the alliance.");
             }
         }

@@ -51,7 +51,7 @@ public static class AllianceInvites
         {
             Inviter = owner,
             InviterClanEntity = ownerClanEntity,
-            InviterClanName = ownerClanEntity.Read<ClanTeam>().Name.Value.ToString(),
+            InviterClanName = ownerClanEntity.Read<ClanTeam>().Name.Value,
 
             InvitedClanName = targetClanName,
             InvitedClanLeader = targetLeader,
@@ -113,7 +113,6 @@ public static class AllianceMembership
         Entity clanEntity = ClanService.GetAllWithName(name).FirstOrDefault();
         if (!clanEntity.Equals(Entity.Null))
         {
-            string ownerClanName = clanEntity.Read<ClanTeam>().Name.Value;
             Guid clanGuid = clanEntity.Read<ClanTeam>().ClanGuid;
 
             // Only the first set containing the clan is shown, whether or not the clan owns it.
@@ -180,7 +179,7 @@ public static class AllianceMembership
     {
         string message = "";
 
-        for (int i = 0; i < members.Count(); i++)
+        for (int i = 0; i < members.Count; i++)
         {
             message += $"<color=#309CB7>{members[i].Read<User>().CharacterName}</color>";
 

@@ -24,8 +24,7 @@ public static class ChatMessageSystem_Patch
 {
     public static bool Prefix(ChatMessageSystem __instance)
     {
-        var messageResult = __instance.__query_661171423_0;
-        var results = messageResult.ToEntityArray(Allocator.Temp);
+        var results = __instance.__query_661171423_0.ToEntityArray(Allocator.Temp);
         foreach(Entity entity in results)
         {
             var fromCharacter = __instance.EntityManager.GetComponentData<FromCharacter>(entity);
@@ -57,7 +56,7 @@ public static class ChatMessageSystem_Patch
                     // send message to all online allies
                     string message = chatMessageEvent.MessageText.Value;
                     // Drops the two-character prefix, so ".a hello" is relayed as "hello".
-                    string slice = message.Substring(2, message.Length - 2).Trim();
+                    string slice = message.Substring(2).Trim();
 
                     ChatUtil.SystemSendUsers(onlineAlliancePlayers.ToArray(),
                         $"<color={CrimsonAlliance.Structs.Settings.AllianceChatColor.Value}>[Alliance] {player.FullName} {slice}</color>");
