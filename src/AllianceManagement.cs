@@ -44,7 +44,7 @@ public static class AllianceManagement
 
         // When full, the addition is silently dropped. With MaxAllianceSize 3, the owner plus two
         // allies fill the set.
-        if (allianceSet.Count < CrimsonAlliance.Structs.Settings.MaxAllianceSize.Value)
+        if (allianceSet.Count < Settings.MaxAllianceSize.Value)
         {
             allianceSet.Add(clanEntity.Read<ClanTeam>().ClanGuid.ToString());
         }

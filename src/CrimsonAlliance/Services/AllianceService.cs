@@ -10,7 +10,7 @@ using VAMP.Utilities;
 
 namespace CrimsonAlliance.Services {
     public class AllianceService {
-        public bool AddClanToAlliance(Unity.Entities.Entity clanEntity, HashSet<string> alliance) {
+        public bool AddClanToAlliance(Entity clanEntity, HashSet<string> alliance) {
             // The size check happens before the add, so re-adding a clan already in a full set
             // still returns false. If the guid is already present, Add does nothing but the save
             // still runs.
@@ -20,7 +20,7 @@ namespace CrimsonAlliance.Services {
             Database.SaveClanAlliances();
             return true;
         }
-        public bool RemoveClanFromAlliance(Unity.Entities.Entity clanEntity, HashSet<string> alliance) {
+        public bool RemoveClanFromAlliance(Entity clanEntity, HashSet<string> alliance) {
             string guid = clanEntity.Read<ClanTeam>().ClanGuid.ToString();
             return RemoveClanFromAlliance(guid, alliance);
         }
@@ -32,7 +32,7 @@ namespace CrimsonAlliance.Services {
             // if alliance count is 1, remove alliance
             if (removed && alliance.Count == 1) {
                 if (allianceOwnerGuid != null) {
-                    Unity.Entities.Entity clanEntity = ClanService.GetAll().FirstOrDefault(x => x.Read<ClanTeam>().ClanGuid.ToString() == allianceOwnerGuid);
+                    Entity clanEntity = ClanService.GetAll().FirstOrDefault(x => x.Read<ClanTeam>().ClanGuid.ToString() == allianceOwnerGuid);
                     // Notification runs before the entry is removed, because GetAllAllianceMembers
                     // finds the alliance through Database.ClanAlliances.
                     NotifyAllianceDisbaned(clanEntity);
@@ -42,23 +42,23 @@ namespace CrimsonAlliance.Services {
             }
             return removed;
         }
-        public List<Unity.Entities.Entity> GetAllAllianceMembers(Unity.Entities.Entity clanEntity) {
-            List<Unity.Entities.Entity> users = [];
-            if (clanEntity.Equals(Unity.Entities.Entity.Null)) { return users; }
+        public List<Entity> GetAllAllianceMembers(Entity clanEntity) {
+            List<Entity> users = [];
+            if (clanEntity.Equals(Entity.Null)) { return users; }
             string clanGuid = clanEntity.Read<ClanTeam>().ClanGuid.ToString();
             // A clan is taken to be in at most one alliance. The first set containing its guid
             // wins.
             KeyValuePair<string, HashSet<string>> alliance = Database.ClanAlliances.FirstOrDefault(a => a.Value.Contains(clanGuid));
             if (alliance.Value != null) {
                 foreach (var guid in alliance.Value) {
-                    Unity.Entities.Entity e = ClanService.GetByGUID(new(guid));
-                    if (e.Equals(Unity.Entities.Entity.Null)) { continue; }
+                    Entity e = ClanService.GetByGUID(new(guid));
+                    if (e.Equals(Entity.Null)) { continue; }
                     // Only clans that resolve to an entity contribute users. Clans whose guid no
                     // longer resolves are skipped silently.
-                    DynamicBuffer<ProjectM.Network.SyncToUserBuffer> db = e.ReadBuffer<ProjectM.Network.SyncToUserBuffer>();
+                    DynamicBuffer<SyncToUserBuffer> db = e.ReadBuffer<SyncToUserBuffer>();
                     foreach (var member in db) {
-                        Unity.Entities.Entity memberEntity = member.UserEntity;
-                        if (!memberEntity.Equals(Unity.Entities.Entity.Null)) {
+                        Entity memberEntity = member.UserEntity;
+                        if (!memberEntity.Equals(Entity.Null)) {
                             users.Add(memberEntity);
                         }
                     }
@@ -68,31 +68,31 @@ namespace CrimsonAlliance.Services {
         }
         public bool IsClanEligibleForAlliance(User leaderUser, string clanName) {
             // If no clan with that name is led by leaderUser, the clan is not eligible.
-            Unity.Entities.Entity clanEntity = ClanService.GetAllWithName(clanName).FirstOrDefault(x => ClanService.GetClanLeader(x) == leaderUser);
-            if (clanEntity.Equals(Unity.Entities.Entity.Null)) { return false; }
+            Entity clanEntity = ClanService.GetAllWithName(clanName).FirstOrDefault(x => ClanService.GetClanLeader(x) == leaderUser);
+            if (clanEntity.Equals(Entity.Null)) { return false; }
             Il2CppSystem.Guid guid = clanEntity.Read<ClanTeam>().ClanGuid;
             // A clan is ineligible if it owns an alliance or appears in any member set.
             if (Database.ClanAlliances.ContainsKey(guid.ToString()) || Database.ClanAlliances.Values.Any(alliance => alliance.Contains(guid.ToString()))) { return false; }
             return true;
         }
-        public List<string> GetAllianceClanNames(Unity.Entities.Entity clanEntity) {
+        public List<string> GetAllianceClanNames(Entity clanEntity) {
             List<string> clanNames = [];
-            if (clanEntity.Equals(Unity.Entities.Entity.Null)) { return clanNames; }
+            if (clanEntity.Equals(Entity.Null)) { return clanNames; }
             string clanGuid = clanEntity.Read<ClanTeam>().ClanGuid.ToString();
             KeyValuePair<string, HashSet<string>> alliance = Database.ClanAlliances.FirstOrDefault(a => a.Value.Contains(clanGuid));
             if (alliance.Value != null) {
                 foreach (var guid in alliance.Value) {
-                    Unity.Entities.Entity e = ClanService.GetByGUID(new(guid));
+                    Entity e = ClanService.GetByGUID(new(guid));
                     // As in GetAllAllianceMembers, clans whose guid no longer resolves are skipped.
-                    if (e.Equals(Unity.Entities.Entity.Null)) { continue; }
+                    if (e.Equals(Entity.Null)) { continue; }
                     clanNames.Add(e.Read<ClanTeam>().Name.Value);
                 }
             }
             return clanNames;
         }
         public void NotifyPlayerLeftClan(User user, NetworkId clanId) {
-            IEnumerable<Unity.Entities.Entity> clans = ClanService.GetAll();
-            Unity.Entities.Entity clan = Unity.Entities.Entity.Null;
+            IEnumerable<Entity> clans = ClanService.GetAll();
+            Entity clan = Entity.Null;
             foreach (var c in clans) {
                 if (c.Read<NetworkId>().Equals(clanId)) {
                     clan = c;
@@ -100,9 +100,9 @@ namespace CrimsonAlliance.Services {
                 }
             }
             // If no clan carries that NetworkId, nothing happens.
-            if (!clan.Equals(Unity.Entities.Entity.Null)) {
+            if (!clan.Equals(Entity.Null)) {
                 // Check if other clan members are online
-                List<Unity.Entities.Entity> clanMembers = [.. PlayerService.GetCachedUsersOnline()
+                List<Entity> clanMembers = [.. PlayerService.GetCachedUsersOnline()
                 .Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>())
                 .Where(x => x.Read<User>().ClanEntity._Entity.Equals(clan))
                 .Where(x => x.Read<User>().PlatformId != user.PlatformId)];
@@ -123,7 +123,7 @@ namespace CrimsonAlliance.Services {
             Plugin.LogInstance.LogInfo($"NotifyPlayerLeftClan: {user.CharacterName} left {clanTeam.Name.Value}");
             // This overload matches by ClanGuid rather than by entity, so it still works when only
             // the ClanTeam value is available.
-            List<Unity.Entities.Entity> clanMembers = [.. PlayerService.GetCachedUsersOnline()
+            List<Entity> clanMembers = [.. PlayerService.GetCachedUsersOnline()
             .Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>())
             .Where(x => x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid == clanTeam.ClanGuid)
             .Where(x => x.Read<User>().PlatformId != user.PlatformId)];
@@ -147,12 +147,12 @@ namespace CrimsonAlliance.Services {
                 }
             }
         }
-        public void NotifyClanLeftAlliance(Unity.Entities.Entity clanEntity, HashSet<string> alliance) {
-            List<Unity.Entities.Entity> users = [.. PlayerService.GetUsersOnline().Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>())];
+        public void NotifyClanLeftAlliance(Entity clanEntity, HashSet<string> alliance) {
+            List<Entity> users = [.. PlayerService.GetUsersOnline().Where(x => x.Read<User>().ClanEntity._Entity.Has<ClanTeam>())];
             // Only online users whose clan guid is in the set are told. The leaving clan is told
             // separately below, which assumes it has already been taken out of the set; otherwise
             // its members get both messages.
-            IEnumerable<Unity.Entities.Entity> allianceMembers = users.Where(x => alliance.Contains(x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid.ToString()));
+            IEnumerable<Entity> allianceMembers = users.Where(x => alliance.Contains(x.Read<User>().ClanEntity._Entity.Read<ClanTeam>().ClanGuid.ToString()));
             ClanTeam left = clanEntity.Read<ClanTeam>();
             foreach (var member in allianceMembers) {
                 if (member.Has<User>()) {
@@ -168,17 +168,17 @@ namespace CrimsonAlliance.Services {
         /// Any member clan works here, because the lookup goes through membership. It must run
         /// while the alliance entry still exists.
         /// </summary>
-        public void NotifyAllianceDisbaned(Unity.Entities.Entity anyClan) {
+        public void NotifyAllianceDisbaned(Entity anyClan) {
             foreach (var member in GetAllAllianceMembers(anyClan)) {
                 if (member.Has<User>()) {
                     member.Read<User>().SystemSendUser($"Your alliance has been disbanded.");
                 }
             }
         }
-        public void NotifyAllianceKicked(Unity.Entities.Entity leavingClan, Unity.Entities.Entity ownerEntity) {
+        public void NotifyAllianceKicked(Entity leavingClan, Entity ownerEntity) {
             // Members are collected from the owner's alliance, so every online member of the
             // alliance is told which clan was kicked.
-            List<Unity.Entities.Entity> members = GetAllAllianceMembers(ownerEntity);
+            List<Entity> members = GetAllAllianceMembers(ownerEntity);
             ClanTeam kicked = leavingClan.Read<ClanTeam>();
             foreach (var member in members) {
                 if (member.Has<User>()) {

@@ -5,6 +5,7 @@ using VAMP.Services;
 using VAMP.Models;
 using VAMP.Utilities;
 using ProjectM.Network;
+using VampireCommandFramework;
 namespace CrimsonAlliance.Systems
 {
     /// <summary>
@@ -13,7 +14,7 @@ namespace CrimsonAlliance.Systems
     /// </summary>
     public static class AllianceValidation
     {
-        public static bool CheckClanLeadership(global::VampireCommandFramework.ChatCommandContext ctx, Entity ownerClanEntity)
+        public static bool CheckClanLeadership(ChatCommandContext ctx, Entity ownerClanEntity)
         {
             // A null owner clan means there is no clan to guard, so the check passes.
             if (ownerClanEntity.Equals(Entity.Null)) return true;
@@ -57,7 +58,7 @@ namespace CrimsonAlliance.Systems
             return clan.ReadBuffer<SyncToUserBuffer>()[leaderIndex].UserEntity.Read<User>();
         }
 
-        public static bool ValidateTargetInput(global::VampireCommandFramework.ChatCommandContext ctx, string target, string name)
+        public static bool ValidateTargetInput(ChatCommandContext ctx, string target, string name)
         {
             // An empty target means no target was given, so there is nothing to validate and the
             // check passes.
@@ -79,7 +80,7 @@ namespace CrimsonAlliance.Systems
             return true;
         }
 
-        public static string ResolvePlayerClanName(global::VampireCommandFramework.ChatCommandContext ctx, string playerName)
+        public static string ResolvePlayerClanName(ChatCommandContext ctx, string playerName)
         {
             if (!PlayerService.TryFindByName(playerName, out Player targetPlayer))
             {

@@ -175,7 +175,7 @@ public static class AllianceMembership
         return message + FormatMemberList(onlineMembers, clan, allianceKey, leaderUser);
     }
 
-    private static string FormatMemberList(System.Collections.Generic.List<Entity> members, string clan, string allianceKey, User leaderUser)
+    private static string FormatMemberList(List<Entity> members, string clan, string allianceKey, User leaderUser)
     {
         string message = "";
 
